@@ -238,7 +238,7 @@ public class MediaManager
                         if (urlsToResize.Contains(urls[i]) && m_GenerateThumbnail)
                         {
                             // On Convertit l'image
-                            if (GenerateThumbnails(lOldPath + ".tmp"))
+                            if (GenerateThumbnails(lOldPath))
                                 thumbnailCount++;
 
                             // Toute les 20 thumbnails crée, on met le process en pause 1 game frame
@@ -258,7 +258,7 @@ public class MediaManager
             if (urlsToResize.Contains(urls[i]) && m_GenerateThumbnail)
             {
                 // On Convertit l'image
-                if (GenerateThumbnails(lTempPath))
+                if (GenerateThumbnails(lPath))
                     thumbnailCount++;
 
                 // Toute les 20 thumbnails crée, on met le process en pause 1 game frame
@@ -379,7 +379,8 @@ public class MediaManager
 
     private void ConvertAndResizeImage(string lPath, bool resize)
     {
-        if (lPath.ToLower().EndsWith("jpg") || lPath.ToLower().EndsWith("jpeg") || lPath.ToLower().EndsWith("png") || lPath.ToLower().EndsWith("bmp"))
+        string lName = WithoutTmp(lPath).ToLower();
+        if (lName.EndsWith("jpg") || lName.EndsWith("jpeg") || lName.EndsWith("png") || lName.EndsWith("bmp"))
         {
             if (!lPath.ToLower().Contains("landmarknames"))
             {
@@ -396,9 +397,15 @@ public class MediaManager
         }
     }
 
+    // Le chemin du fichier téléchargé dont pPath est le ".tmp"
+    private static string WithoutTmp(string pPath)
+    {
+        return pPath.EndsWith(".tmp") ? pPath.Substring(0, pPath.Length - 4) : pPath;
+    }
+
     private bool GenerateThumbnails(string pOriginalPath)
     {
-        string newPath = ThumbnailPathFromOriginalPath(pOriginalPath);
+        string newPath = ThumbnailPathFromOriginalPath(WithoutTmp(pOriginalPath));
         if (!File.Exists(newPath))
         {
             int w = 210;
@@ -418,6 +425,8 @@ public class MediaManager
             if (!mLocalUrlById.ContainsKey(Path.Combine(MediaFolder, filename)))
             {
                 mLocalUrlById.Add(Path.Combine(MediaFolder, filename), path);
+                mLocalUrlById[filename] = path;
+                mLocalUrlById[Path.GetFileNameWithoutExtension(RebuildUrlFromUniqueFileName(filename)).Replace("%", "_")] = path;
             }
         }
     }
@@ -890,7 +899,7 @@ public static class MediaType
         {
             mimeType = "image/png";
         }
-        else if (file.Take(8).SequenceEqual(MP4))
+        else if (file.Skip(4).Take(8).SequenceEqual(MP4))
         {
             mimeType = "video/mp4";
         }

@@ -153,10 +153,52 @@ public class MediaManagerTests
         string lPng = MediaType.GetMimeType(Png(1, 1));
         string lAvi = MediaType.GetMimeType("RIFF\0\0\0\0AVI "u8.ToArray());
         string lM3u8 = MediaType.GetMimeType("#EXTM3U\n"u8.ToArray());
+        string lMp4 = MediaType.GetMimeType("\0\0\0 ftypisom\0\0\0\0"u8.ToArray());
 
-        Assert.Equal(["image/jpeg", "image/png", "video/x-msvideo", "application/x-mpegURL"], new[] { lJpeg, lPng, lAvi, lM3u8 });
+        Assert.Equal(["image/jpeg", "image/png", "video/x-msvideo", "application/x-mpegURL", "video/mp4"], new[] { lJpeg, lPng, lAvi, lM3u8, lMp4 });
         Assert.Equal("", MediaType.GetMimeType([1, 2, 3, 4, 5, 6, 7, 8]));
         Assert.True(MediaType.IsImage(lJpeg) && MediaType.IsImage(lPng) && !MediaType.IsImage(lAvi));
-        Assert.True(MediaType.IsVideo(lAvi) && MediaType.IsVideo(lM3u8) && !MediaType.IsVideo(lPng));
+        Assert.True(MediaType.IsVideo(lAvi) && MediaType.IsVideo(lM3u8) && MediaType.IsVideo(lMp4) && !MediaType.IsVideo(lPng));
+    }
+
+    [Fact]
+    public void SetupMakesTheThumbnailsWhereGetTextureLooks()
+    {
+        string lEarlier = Source("earlier.png", Png(420, 276));
+        Setup($$"""{"images": ["{{lEarlier}}"]}""");
+        string lLater = Source("later.jpg", new Texture2D(300, 200).EncodeToJPG());
+        Setup($$"""{"images": ["{{lEarlier}}", "{{lLater}}"]}""", """{"modules": {"Thumbnails": true}}""");
+
+        foreach (string lUrl in new[] { lEarlier, lLater })
+        {
+            Texture2D lThumbnail = mManager.GetTexture(lUrl, getThumbnail: true);
+            Assert.Equal((210, 138), (lThumbnail.width, lThumbnail.height));
+        }
+        Assert.Empty(Directory.GetFiles(mManager.MediaFolder, "*.tmp"));
+    }
+
+    [Fact]
+    public void SetupScalesLargeImagesDownWithinTheBounds()
+    {
+        string lLarge = Source("large.png", Png(4096, 1024));
+        string lSmall = Source("small.png", Png(100, 50));
+        Setup($$"""{"images": ["{{lLarge}}"], "medias": [{"url": "{{lSmall}}"}]}""");
+
+        Assert.Equal((2048, 512), (mManager.GetTexture(lLarge).width, mManager.GetTexture(lLarge).height));
+        Assert.Equal((100, 50), (mManager.GetTexture(lSmall).width, mManager.GetTexture(lSmall).height));
+    }
+
+    [Fact]
+    public void TheLocalIndexFindsTheDownloadedFilesByUrl()
+    {
+        string lImage = Source("my_photo.png", Png(420, 276));
+        string lVideo = Source("clip.mp4", [1]);
+        string lPdf = Source("guide.pdf", [2]);
+        Setup($$"""{"images": ["{{lImage}}"], "video": "{{lVideo}}", "pdf": "{{lPdf}}"}""", """{"modules": {"Thumbnails": true}}""");
+
+        Assert.Equal(Downloaded(lVideo), mManager.GetVideo(lVideo));
+        Assert.Equal(Downloaded(lImage), mManager.GetTextureFilePath(lImage));
+        Assert.Equal(MediaManager.ThumbnailPathFromOriginalPath(Downloaded(lImage)), mManager.GetThumbnailPath(lImage));
+        Assert.Equal(Downloaded(lPdf), mManager.GetFile(lPdf));
     }
 }

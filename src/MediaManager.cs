@@ -654,6 +654,7 @@ public class MediaManager
 
         if (tex != null && tex.width == 8 && tex.height == 8 && CompareTexture(tex, GetFailImage()))
         {
+            UnityEngine.Object.Destroy(tex);
             tex = null;
         }
 

@@ -30,11 +30,14 @@ public static class TexturesUtils
             float lScale = Math.Min((float)pMaxWidth / lTexture.width, (float)pMaxHeight / lTexture.height);
             WriteScaled(lTexture, pPath, pPath, (int)(lTexture.width * lScale), (int)(lTexture.height * lScale));
         }
+        UnityEngine.Object.Destroy(lTexture);
     }
 
     public static void GenerateThumbnail(string pSource, string pTarget, int pWidth, int pHeight)
     {
-        WriteScaled(TextureFromFile(pSource, FilterMode.Bilinear, TextureWrapMode.Clamp), pSource, pTarget, pWidth, pHeight);
+        Texture2D lTexture = TextureFromFile(pSource, FilterMode.Bilinear, TextureWrapMode.Clamp);
+        WriteScaled(lTexture, pSource, pTarget, pWidth, pHeight);
+        UnityEngine.Object.Destroy(lTexture);
     }
 
     // Écrit dans pTarget une copie pWidth×pHeight de la texture, en PNG si la source l'est, en JPG sinon
@@ -52,5 +55,6 @@ public static class TexturesUtils
         lScaled.SetPixels(lPixels);
         bool lPng = File.ReadAllBytes(pSource)[0] == cPngFirstByte;
         File.WriteAllBytes(pTarget, lPng ? lScaled.EncodeToPNG() : lScaled.EncodeToJPG());
+        UnityEngine.Object.Destroy(lScaled);
     }
 }

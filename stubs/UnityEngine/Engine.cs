@@ -35,6 +35,16 @@ namespace UnityEngine
         {
             return (T)pOriginal.MemberwiseClone();
         }
+
+        // Comme le moteur : l'objet rend sa mémoire et ne peut plus servir
+        public static void Destroy(Object pObject)
+        {
+            pObject?.Release();
+        }
+
+        protected virtual void Release()
+        {
+        }
     }
 
     public class GameObject : Object

@@ -72,6 +72,11 @@ namespace UnityEngine
             return lStream.ToArray();
         }
 
+        protected override void Release()
+        {
+            mPixels = null;
+        }
+
         private byte[] GetBytes()
         {
             return mPixels.SelectMany(c => new[] { c.r, c.g, c.b, c.a }).Select(v => (byte)Math.Round(v * 255)).ToArray();

@@ -199,7 +199,7 @@ public class MediaManager
         m_FilesToDelete.Clear();
         m_DownloadFinish = 0;
         m_DownloadCount = 0;
-        int lateralDownloadCount = 10;
+        int parallelDownloadCount = 10;
 
         int thumbnailCount = 0;
 
@@ -208,7 +208,7 @@ public class MediaManager
         watch.Start();
         for (int i = 0; i < urls.Count; i++)
         {
-            while (m_DownloadCount >= lateralDownloadCount)
+            while (m_DownloadCount >= parallelDownloadCount)
             {
                 LoadingManager.SetInfo("Téléchargement des fichiers : " + ((float)m_DownloadFinish / urls.Count).ToString("00 %") + "\n(" + m_DownloadFinish + "/" + urls.Count + " fichiers)");
                 yield return null;
@@ -614,18 +614,18 @@ public class MediaManager
         string filenameWithoutReplace = Path.GetFileName(url).Replace("%", "_");
         string urlold = Path.Combine(MediaFolder, filenameWithoutReplace);
 
-        string url2 = "";
+        string localPath = "";
         if (File.Exists(urlReverse))
         {
-            url2 = urlReverse;
+            localPath = urlReverse;
         }
         else if (File.Exists(urlactu))
         {
-            url2 = urlactu;
+            localPath = urlactu;
         }
         else if (File.Exists(urlold))
         {
-            url2 = urlold;
+            localPath = urlold;
         }
 
         Texture2D tex;
@@ -633,11 +633,11 @@ public class MediaManager
         {
             try
             {
-                string thumbnailPath = ThumbnailPathFromOriginalPath(url2);
+                string thumbnailPath = ThumbnailPathFromOriginalPath(localPath);
                 if (File.Exists(thumbnailPath))
-                    url2 = thumbnailPath;
+                    localPath = thumbnailPath;
                 else
-                    UnityEngine.Debug.LogWarning("No thumbnail for : " + url2);
+                    UnityEngine.Debug.LogWarning("No thumbnail for : " + localPath);
             }
             catch (Exception e)
             {
@@ -645,7 +645,7 @@ public class MediaManager
             }
         }
 
-        tex = TexturesUtils.TextureFromFile(url2, filter, wrap);
+        tex = TexturesUtils.TextureFromFile(localPath, filter, wrap);
 
         if (tex != null)
         {
@@ -836,10 +836,10 @@ public class MediaManager
             return null;
         }
 
-        Font go = bundle.LoadAllAssets<Font>()[0];
+        Font bundleFont = bundle.LoadAllAssets<Font>()[0];
         bundle.Unload(false);
 
-        return go;
+        return bundleFont;
 
     }
 

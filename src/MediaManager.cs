@@ -103,7 +103,7 @@ public class MediaManager
             {
                 for (int j = 0; j < data.ContentNode["medias"].Count; j++)
                 {
-                    string url = (string)data.ContentNode["medias"][j][cUrlKey];
+                    string url = data.ContentNode["medias"][j][cUrlKey];
                     if (!string.IsNullOrEmpty(url))
                     {
                         string urlhttp = url.Replace("http:", "https:");
@@ -127,7 +127,7 @@ public class MediaManager
                 allMediaURLs.Add(urlhttp);
                 urlsNodes[urlhttp] = data;
             }
-            if (data.ContentNode != null && !string.IsNullOrEmpty((string)data.ContentNode["pdf"]))
+            if (data.ContentNode != null && !string.IsNullOrEmpty(data.ContentNode["pdf"]))
             {
                 string urlhttp = ((string)data.ContentNode["pdf"]).Replace("http:", "https:");
                 allMediaURLs.Add(urlhttp);
@@ -145,7 +145,7 @@ public class MediaManager
             {
                 if (values[j].StartsWith("http"))
                 {
-                    string urlhttp = (values[j]).Replace("http:", "https:");
+                    string urlhttp = values[j].Replace("http:", "https:");
                     allMediaURLs.Add(urlhttp);
                 }
 
@@ -279,7 +279,6 @@ public class MediaManager
 
         for (int i = 0; i < urls.Count; i++)
         {
-            var filename = Path.GetFileName(urls[i]);
             string lPath = Path.Combine(MediaFolder, BuildUniqueFileNameFromUrl(urls[i]));
             if (lPath.Contains('?'))
             {
@@ -600,8 +599,6 @@ public class MediaManager
             UnityEngine.Debug.Log("debug");
         }
 
-        string ressourcesPath = "";
-
         if (url.Contains('?'))
         {
             url = url.Substring(0, url.IndexOf('?'));
@@ -649,7 +646,7 @@ public class MediaManager
 
         if (tex != null)
         {
-            tex.name = ressourcesPath;
+            tex.name = "";
         }
 
         if (tex != null && tex.width == 8 && tex.height == 8 && CompareTexture(tex, GetFailImage()))
